@@ -46,7 +46,6 @@ namespace EnterpriseDT.Net.Ftp
 
         public void Close(bool abruptClose)
         {
-            m_Client.Disconnect();
             m_Client.Dispose();
         }
     }
