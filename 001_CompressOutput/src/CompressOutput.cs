@@ -87,9 +87,10 @@ namespace CompressOutput
                 formatter2.Binder = new FileItemBinder();
                 outlsFileItem = (List<FileItem>)formatter2.Deserialize(outputStream);
 
+                Exception failure = null;
                 for (int i = 0; i < outlsFileItem.Count; i++)
                 {
-                    // A failure on one entry only skips that file; the rest are still written.
+                    // A failure on one entry does not stop the rest; it is thrown after the loop.
                     try
                     {
                         string targetPath = ResolveEntryPath(FolderPath, outlsFileItem[i].FileName);
@@ -101,13 +102,19 @@ namespace CompressOutput
                         fs.Write(outlsFileItem[i].m_Bytes.ToArray<byte>(), 0, outlsFileItem[i].m_Bytes.Count);
                         fs.Close();
                     }
-                    catch (Exception)
+                    catch (Exception exception)
                     {
+                        failure = exception;
                     }
+                }
+                if (failure != null)
+                {
+                    // The archive stays, so the next call can retry.
+                    throw failure;
                 }
                 try
                 {
-                    // The archive is deleted even when some entries were skipped or failed.
+                    // The archive is deleted even when some entries were skipped.
                     File.Delete(FileName);
                 }
                 catch (Exception)
