@@ -35,9 +35,10 @@ namespace MainApplication
 
         private void CheckVersion()
         {
+            FTPConnection m_FTPObject = null;
             try
             {
-                FTPConnection m_FTPObject = new FTPConnection
+                m_FTPObject = new FTPConnection
                 {
                     ServerAddress = "203.0.113.10",
                     ServerDirectory = "TORNERIA_EXE",
@@ -99,6 +100,7 @@ namespace MainApplication
                                 }
                                 catch (Exception)
                                 {
+                                    m_FTPObject.Close(true);
                                     m_Completed = true;
                                     MessageBox.Show("Failed to download the latest version", "Error:", MessageBoxButton.OK, MessageBoxImage.Error);
                                     return;
@@ -130,6 +132,8 @@ namespace MainApplication
             }
             catch (Exception exception)
             {
+                if (m_FTPObject != null)
+                    m_FTPObject.Close(true);
                 MessageBox.Show("Failed to download the latest version: " + exception.Message, "Error:", MessageBoxButton.OK, MessageBoxImage.Error);
                 m_Completed = true;
             }
