@@ -81,11 +81,11 @@ namespace CompressOutput
 
                 outputStream.Position = 0;
                 List<FileItem> outlsFileItem = new List<FileItem>();
-                BinaryFormatter formatter2 = new BinaryFormatter();
+                BinaryFormatter formatter = new BinaryFormatter();
                 // The binder turns any type outside FileItemBinder.AllowedTypes into a
                 // SerializationException before an object of that type is built.
-                formatter2.Binder = new FileItemBinder();
-                outlsFileItem = (List<FileItem>)formatter2.Deserialize(outputStream);
+                formatter.Binder = new FileItemBinder();
+                outlsFileItem = (List<FileItem>)formatter.Deserialize(outputStream);
 
                 Exception failure = null;
                 for (int i = 0; i < outlsFileItem.Count; i++)

@@ -21,8 +21,8 @@ namespace MainApplication
             Torneria.SplashScreen splashScreen = new Torneria.SplashScreen();
             splashScreen.Show();
 
-            Thread backgroudThread = new Thread(CheckVersion);
-            backgroudThread.Start();
+            Thread backgroundThread = new Thread(CheckVersion);
+            backgroundThread.Start();
 
             while (!m_Completed)
             {
@@ -35,10 +35,10 @@ namespace MainApplication
 
         private void CheckVersion()
         {
-            FTPConnection m_FTPObject = null;
+            FTPConnection ftpConnection = null;
             try
             {
-                m_FTPObject = new FTPConnection
+                ftpConnection = new FTPConnection
                 {
                     ServerAddress = "203.0.113.10",
                     ServerDirectory = "TORNERIA_EXE",
@@ -52,13 +52,13 @@ namespace MainApplication
 
                 string latestModuleVersion = Path.Combine(moduleDirectory, "LatestVersion.txt");
 
-                m_FTPObject.Connect();
+                ftpConnection.Connect();
 
-                var files = m_FTPObject.GetFiles();
+                var files = ftpConnection.GetFiles();
 
                 if (files.Contains(Path.GetFileName(latestModuleVersion)))
                 {
-                    byte[] bytes = m_FTPObject.DownloadByteArray(Path.GetFileName(latestModuleVersion));
+                    byte[] bytes = ftpConnection.DownloadByteArray(Path.GetFileName(latestModuleVersion));
 
                     if (bytes.Length > 0)
                     {
@@ -92,7 +92,7 @@ namespace MainApplication
 
                                 try
                                 {
-                                    latestBytes = m_FTPObject.DownloadByteArray(item);
+                                    latestBytes = ftpConnection.DownloadByteArray(item);
 
                                     var fileStream = new FileStream(Path.Combine(moduleDirectory, item), FileMode.Create);
                                     fileStream.Write(latestBytes, 0, latestBytes.Length);
@@ -100,7 +100,7 @@ namespace MainApplication
                                 }
                                 catch (Exception)
                                 {
-                                    m_FTPObject.Close(true);
+                                    ftpConnection.Close(true);
                                     m_Completed = true;
                                     MessageBox.Show("Failed to download the latest version", "Error:", MessageBoxButton.OK, MessageBoxImage.Error);
                                     return;
@@ -108,7 +108,7 @@ namespace MainApplication
                             }
                         }
 
-                        m_FTPObject.Close(true);
+                        ftpConnection.Close(true);
                         m_Completed = true;
 
                         CompressOutput.CompressData.Uncompress(Path.Combine(moduleDirectory, "Files.zip"), moduleDirectory);
@@ -132,8 +132,8 @@ namespace MainApplication
             }
             catch (Exception exception)
             {
-                if (m_FTPObject != null)
-                    m_FTPObject.Close(true);
+                if (ftpConnection != null)
+                    ftpConnection.Close(true);
                 MessageBox.Show("Failed to download the latest version: " + exception.Message, "Error:", MessageBoxButton.OK, MessageBoxImage.Error);
                 m_Completed = true;
             }
